@@ -111,6 +111,37 @@ namespace TE1700ModbusClient.ViewModels
             NUM_COIL
         }
 
+        /// <summary>
+        /// System, motor and thermal state values
+        /// </summary>
+        public enum SysState : int
+        {
+            INIT = 0,
+            READY,
+            CLEANING,
+            DISABLED,
+            ERROR
+        }
+
+        public enum MotorState : int
+        {
+            INIT = 0,
+            IDLE,
+            RUNNING,
+            CYCLE_TIMEOUT,
+            MOT_ERROR
+        }
+
+        public enum ThermState : int
+        {
+            INIT = 0,
+            IN_RANGE,
+            UNDER_TEMP,
+            OVER_TEMP,
+            DISABLED,
+            ERROR
+        }
+
         private enum ThermalErrorMask : int
         {
             SENSOR_FAULT = 1 << 0,
@@ -225,6 +256,14 @@ namespace TE1700ModbusClient.ViewModels
             }
         }
 
+        public bool IsLedToggleButtonEnabled
+        {
+            get
+            {
+                return (Client?.IsConnected() ?? false) && IsLedUnit;
+            }
+        }
+
         public double MainPageOpacity => Client?.IsConnected() ?? false ? 1.0 : 0.75;
         private bool _wasConnected = false;
         private bool _isInitialized = false;
@@ -233,10 +272,9 @@ namespace TE1700ModbusClient.ViewModels
         {
             get
             {
-                // The fourth character of the hardware string marks an LED unit. This holds only
-                // when the pinout prefix is a single digit. A null string or the "Unknown" string
-                // falls back to 'R' or 'n', so neither counts as LED.
-                var _hwVerSuffix = MbData?.HwVersion?[3] ?? 'R';
+                // The last character of the hardware string marks an LED unit. A null string or the
+                // "Unknown" string falls back to 'R' or 'n', so neither counts as LED.
+                var _hwVerSuffix = MbData?.HwVersion?[^1] ?? 'R';
                 return _hwVerSuffix == 'L';
             }
         }
@@ -307,6 +345,7 @@ namespace TE1700ModbusClient.ViewModels
             _wasConnected = true;
 
             OnPropertyChanged("IsCleanButtonEnabled");
+            OnPropertyChanged("IsLedToggleButtonEnabled");
             OnPropertyChanged("MainPageOpacity");
             OnPropertyChanged("ConnectionButtonText");
             // The timer is already running from ConfigureTimer, so this call has no further
@@ -492,6 +531,7 @@ namespace TE1700ModbusClient.ViewModels
 
             StatusLabel = "No connection";
             OnPropertyChanged("IsCleanButtonEnabled");
+            OnPropertyChanged("IsLedToggleButtonEnabled");
             OnPropertyChanged("MainPageOpacity");
             OnPropertyChanged("ConnectionButtonText");
             _isInitialized = false;
@@ -533,6 +573,7 @@ namespace TE1700ModbusClient.ViewModels
 
                     OnPropertyChanged("LedRunModeItems");
                     OnPropertyChanged("IsCleanButtonEnabled");
+                    OnPropertyChanged("IsLedToggleButtonEnabled");
                     OnPropertyChanged("IsLedUnit");
                     OnPropertyChanged("Rm1Text");
                     OnPropertyChanged("Rm2Text");                    
@@ -599,12 +640,13 @@ namespace TE1700ModbusClient.ViewModels
             NumCoils = numCoils;
             NumRegs = numRegs;
 
-            Client.SetCoilCount((int)NumCoils);
-            Client.SetRegCount((int)NumRegs);
+            Client.SetCoilCount(NumCoils);
+            Client.SetRegCount(NumRegs);
         }
 
         private void ExtractData()
         {
+            AreDevOptionsAvailable = MbCoilVals[(int)CoilAddr.DEV_MODE];
             MbData.FwVersion = GetFwVersion();
             MbData.ModelVersion = GetModelVersion();
             MbData.HwVersion = GetHwVersion();
@@ -713,11 +755,9 @@ namespace TE1700ModbusClient.ViewModels
         private string GetSystemError()
         {
             string error = "-";
-            // These flags are true when the motor or thermal error text is "-". GetMotorError and
-            // GetThermalError return "None" or a list and never "-", so any "-" must already be in
-            // MbData.
-            bool motor_error = MbData.MotorError == "-" ? true : false;
-            bool thermal_error = MbData.ThermalError == "-" ? true : false;
+            // These flags are true when the motor or thermal error text is not "None".
+            bool motor_error = MbData.MotorError != "None" ? true : false;
+            bool thermal_error = MbData.ThermalError != "None" ? true : false;
 
             // If one is active and the other isn't
             if (motor_error && !thermal_error) error = "Motor Error";
