@@ -73,7 +73,15 @@ namespace TE1700ModbusClient.Tests
         public static async Task<MainWindowViewModel> Connect(string? map = null)
         {
             OpenApp();
-            PlugDevice(map ?? SampleMap);
+            return await Reconnect(map ?? SampleMap);
+        }
+
+        /// <summary>
+        /// Connects the open app through its open dialog to a device serving the map.
+        /// </summary>
+        public static async Task<MainWindowViewModel> Reconnect(string map)
+        {
+            PlugDevice(map);
             DialogVm.SerialPortName = AppPort;
             DialogVm.OnConnectButtonPressed();
             await WaitFor(() => Vm.StatusLabel == "Connected", 10000);

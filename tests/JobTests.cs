@@ -68,6 +68,17 @@ namespace TE1700ModbusClient.Tests
             box.Click("Ok");
             Assert.Null(Vm.ClientConfigurations);
             Assert.Equal("No connection", Vm.StatusLabel);
+
+            // Integers that the port or the timer can't take are refused the same way.
+            foreach (var (baudRate, scanRate) in new[] { ("0", "100"), ("38400", "-5") })
+            {
+                (DialogVm.InputMbDevId, DialogVm.InputBaudrate, DialogVm.InputMbScanRateMs) = ("1", baudRate, scanRate);
+                DialogVm.OnConnectButtonPressed();
+                box = OpenMessageBox(App.MainWindow);
+                Assert.StartsWith("One or more fields are invalid", box.Text());
+                box.Click("Ok");
+                Assert.Null(Vm.ClientConfigurations);
+            }
         }
 
         [AvaloniaFact]
@@ -116,6 +127,11 @@ namespace TE1700ModbusClient.Tests
             Assert.Equal("ReadyToClean", d.SystemState);
             Assert.All(new[] { d.FwVersion, d.MbVersion, d.ModelVersion, d.HwVersion, d.LedRunMode }, v => Assert.Equal("Unknown", v));
             Assert.Equal((null, null, null, null), (d.ThermalDuty, d.LedToggleTrigCount, d.PoeDetectStatus, d.PoeToggleTrigCount));
+
+            // A newer device on the next connect is read in full again.
+            vm.ConnectionButtonPressed();
+            await Reconnect(SampleMap);
+            Assert.Equal(("3.4.1", 29, 46), (vm.MbData.FwVersion, vm.NumCoils, vm.NumRegs));
         }
 
         [AvaloniaFact]
@@ -141,7 +157,7 @@ namespace TE1700ModbusClient.Tests
             Assert.True(vm.IsCleanButtonEnabled);
 
             vm.SelfCleanButtonPressed();
-            Assert.Equal(new[] { "coil 21 = 1" }, Slave.Writes);
+            Assert.Equal(new[] { "coil 21 = 1", "coil 21 = 0" }, Slave.Writes);
 
             Set(RegAddr.SYS_STATE, 2);
             await Settle();
@@ -209,6 +225,13 @@ namespace TE1700ModbusClient.Tests
             await WaitFor(() => vm.StatusLabel == "No connection");
             Assert.NotNull(Dialog);
             Assert.Equal("Connect", vm.ConnectionButtonText);
+
+            // After a reconnect one poll timer runs, not the old one beside the new.
+            await Reconnect(SampleMap);
+            var reads = 0;
+            vm.PropertyChanged += (_, e) => reads += e.PropertyName == "MbRegVals" ? 1 : 0;
+            await Task.Delay(1000);
+            Assert.InRange(reads, 1, 12);
         }
     }
 }

@@ -34,6 +34,11 @@ namespace TE1700ModbusClient.Tests
             Set(RegAddr.FW_VER_MINOR, 2);
             await Settle();
             Assert.Equal(("3.2.1", "Unknown", "Unknown", false), (vm.MbData.FwVersion, vm.MbData.HwVersion, vm.MbData.ModelVersion, vm.IsLedUnit));
+
+            // From firmware 3.3 on, a newer major with a low minor included.
+            Set(RegAddr.FW_VER_MAJOR, 4);
+            await Settle();
+            Assert.Equal(("4.2.1", "7-7L", "Visible-Light", true), (vm.MbData.FwVersion, vm.MbData.HwVersion, vm.MbData.ModelVersion, vm.IsLedUnit));
         }
 
         [AvaloniaFact]

@@ -56,15 +56,15 @@ namespace TE1700ModbusClient.ViewModels
             var numCoils = ((MainWindowViewModel)App.MainWindow.DataContext).NumCoils;
             var startRegAddr = ((MainWindowViewModel)App.MainWindow.DataContext).StartRegAddr;
             var numRegs = ((MainWindowViewModel)App.MainWindow.DataContext).NumRegs;
-            // byte parsing caps the device ID at 0-255; zero passes here although the Range
-            // attribute rejects it.
-            var validMbDevIdInput = byte.TryParse(InputMbDevId, out var mbDevId);
-            // Baud rate has no range attribute, so any parsable int, including zero or negatives,
-            // reaches the SerialPort setter.
-            var validBaudrateInput = int.TryParse(InputBaudrate, out var baudRate);
+            // byte parsing caps the device ID at 0-255, and zero, the broadcast address, is
+            // refused as the Range attribute refuses it.
+            var validMbDevIdInput = byte.TryParse(InputMbDevId, out var mbDevId) && mbDevId > 0;
+            // Baud rate has no range attribute; zero or negatives, which the SerialPort setter
+            // throws on, are refused here.
+            var validBaudrateInput = int.TryParse(InputBaudrate, out var baudRate) && baudRate > 0;
             // The 100 ms minimum from the Range attribute is not checked here, so smaller values
-            // still connect.
-            var validMbScanRateInput = int.TryParse(InputMbScanRateMs, out var scanRate);
+            // down to zero still connect; negatives, which the timer throws on, are refused.
+            var validMbScanRateInput = int.TryParse(InputMbScanRateMs, out var scanRate) && scanRate >= 0;
             // Re-checks the inputs because validation attributes only flag errors and do not block
             // this handler.
             if (!validMbDevIdInput || !validBaudrateInput || !validMbScanRateInput || 

@@ -360,7 +360,8 @@ namespace TE1700ModbusClient.ViewModels
         public void SelfCleanButtonPressed()
         {
             log.Info("Self-Clean requested. Sending Modbus command");
-            SendSingleTrigger();
+            // One trigger pulse, cleared after its hold time so that the next press is a rising edge.
+            SendTriggerSequence(1, _ledTriggerSendDelayMs);
         }
 
         private void SendSingleTrigger()
@@ -535,6 +536,9 @@ namespace TE1700ModbusClient.ViewModels
             OnPropertyChanged("MainPageOpacity");
             OnPropertyChanged("ConnectionButtonText");
             _isInitialized = false;
+            // The next connect starts from the full maps again, whatever this device served.
+            NumCoils = (int)CoilAddr.NUM_COIL;
+            NumRegs = (int)RegAddr.NUM_REG;
 
             App.WindowManager?.OpenConfigurationWindow();
         }
@@ -553,10 +557,11 @@ namespace TE1700ModbusClient.ViewModels
             if (Client == null) return;
 
             // If the port drops without the user asking, the window is notified only once, because
-            // _wasConnected is cleared here.
+            // _wasConnected is cleared here, and polling stops until the next connect.
             if (_wasConnected && !Client.IsConnected())
             {
                 _wasConnected = false;
+                _timer.Stop();
                 OnClientDisconnected();
                 return;
             }
@@ -594,7 +599,7 @@ namespace TE1700ModbusClient.ViewModels
             catch (Exception ex)
             {
                 // Only index, slave and timeout exceptions are handled here. Any other exception
-                // is silently dropped and polling continues on the next tick.
+                // is logged and polling continues on the next tick.
                 if (ex is IndexOutOfRangeException || ex is Modbus.SlaveException)
                 {
                     log.Error(ex.Message);
@@ -604,6 +609,7 @@ namespace TE1700ModbusClient.ViewModels
                     // tick.
                     SetModbusAddrCounts(NumCoilsBaselineVersion, NumRegsBaselineVersion);
                 }
+                else if (ex is not TimeoutException) log.Error(ex.Message);
 
                 if (ex is TimeoutException)
                 {
@@ -726,9 +732,9 @@ namespace TE1700ModbusClient.ViewModels
         private string GetModelVersion()
         {
             if ((int)RegAddr.FW_VER_MAJOR > this.NumRegs - 1) return "Unknown";
-            // The EEPROM-derived fields are decoded only when major and minor are both at least 3,
-            // the same rule GetFwVersion uses to expand the read counts.
-            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
+            // The EEPROM-derived fields are decoded only from firmware 3.3 on, the same rule
+            // GetFwVersion uses to expand the read counts.
+            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
 
             return (MbRegVals[(int)RegAddr.EEPROM_THERM_DEV] == 0) ? "Standard" : "Visible-Light";
         }
@@ -736,7 +742,7 @@ namespace TE1700ModbusClient.ViewModels
         private string GetHwVersion()
         {
             if ((int)RegAddr.FW_VER_MAJOR > this.NumRegs - 1) return "Unknown";
-            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
+            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
 
             var prefix = MbRegVals[(int)RegAddr.EEPROM_MCU_PINOUT];
             var mot_drv = (MbRegVals[(int)RegAddr.EEPROM_MOTOR_TYPE] == 0) ? "4" : "7";
@@ -960,7 +966,7 @@ namespace TE1700ModbusClient.ViewModels
             if (major == "0" || major == "255") return "Unknown";
 
             // These are relatively new, and older firmware versions will not have these first registers set properly
-            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] >= 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] >= 3)
+            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] > 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] >= 3)
             {
                 NumCoils = (int)CoilAddr.NUM_COIL;
                 NumRegs = (int)RegAddr.NUM_REG;
