@@ -50,8 +50,7 @@ namespace TE1700ModbusClient.Models
 
         public ushort[] ReadHoldingRegisters()
         {
-            ushort[] rawData = _master.ReadHoldingRegisters(_slaveId, _startRegAddr, _regCount);
-            return rawData;
+            return _master.ReadHoldingRegisters(_slaveId, _startRegAddr, _regCount);
         }
 
         /// <summary>
@@ -70,8 +69,7 @@ namespace TE1700ModbusClient.Models
 
         public bool[] ReadMultipleCoils()
         {
-            bool[] rawData = _master.ReadCoils(_slaveId, _startCoilAddr, _coilCount);
-            return rawData;
+            return _master.ReadCoils(_slaveId, _startCoilAddr, _coilCount);
         }
 
         public void WriteMultipleCoils(bool[] data)

@@ -508,7 +508,7 @@ namespace TE1700ModbusClient.ViewModels
                 return;
             }
 
-            if ((bool)!ClientConfigurations.Port.IsOpen)
+            if (!ClientConfigurations.Port.IsOpen)
             {                
                 log.Error("Client already disconnected");                
             }
@@ -718,11 +718,11 @@ namespace TE1700ModbusClient.ViewModels
 
             switch (ledRunMode)
             {
-                case (int)0:
+                case 0:
                     return "Normal";
-                case (int)1:
+                case 1:
                     return "Normally Disabled";
-                case (int)2:
+                case 2:
                     return "Shutoff";
                 default:
                     return "Uninitialized";
@@ -762,13 +762,13 @@ namespace TE1700ModbusClient.ViewModels
         {
             string error = "-";
             // These flags are true when the motor or thermal error text is not "None".
-            bool motor_error = MbData.MotorError != "None" ? true : false;
-            bool thermal_error = MbData.ThermalError != "None" ? true : false;
+            bool motor_error = MbData.MotorError != "None";
+            bool thermal_error = MbData.ThermalError != "None";
 
             // If one is active and the other isn't
             if (motor_error && !thermal_error) error = "Motor Error";
-            else if (!motor_error & thermal_error) error = "Thermal Error";
-            else if (motor_error & thermal_error) error = "Motor & Thermal Error";
+            else if (!motor_error && thermal_error) error = "Thermal Error";
+            else if (motor_error && thermal_error) error = "Motor & Thermal Error";
             else error = "None";
 
             return error;
@@ -793,18 +793,18 @@ namespace TE1700ModbusClient.ViewModels
 
         private short GetRm1Temp()
         {
-            return (short)MbRegVals[(int)RegAddr.RM1_TEMP]; ;
+            return (short)MbRegVals[(int)RegAddr.RM1_TEMP];
         }
 
         private short GetRm2Temp()
         {
-            return (short)MbRegVals[(int)RegAddr.RM2_TEMP]; ;
+            return (short)MbRegVals[(int)RegAddr.RM2_TEMP];
         }
 
         private int? GetThermalDuty()
         {
             if ((int)RegAddr.THERMAL_DUTY > this.NumRegs - 1) return null;
-            return (int)MbRegVals[(int)RegAddr.THERMAL_DUTY];
+            return MbRegVals[(int)RegAddr.THERMAL_DUTY];
         }
         private short? GetThermalLoad()
         {
@@ -838,7 +838,7 @@ namespace TE1700ModbusClient.ViewModels
             string state = "Unknown";
             switch (curSysState)
             {
-                case ((int)SysState.INIT):
+                case (int)SysState.INIT:
                     state = "Initialization";
                     break;
                 case (int)SysState.READY:
@@ -863,7 +863,7 @@ namespace TE1700ModbusClient.ViewModels
             string state = "Unknown";
             switch (val)
             {
-                case ((int)MotorState.INIT):
+                case (int)MotorState.INIT:
                     state = "Initialization";
                     break;
                 case (int)MotorState.IDLE:
@@ -887,7 +887,7 @@ namespace TE1700ModbusClient.ViewModels
             string state = "Unknown";
             switch (val)
             {                
-                case ((int)ThermState.INIT):
+                case (int)ThermState.INIT:
                     state = "Initialization";
                     break;
                 case (int)ThermState.IN_RANGE:
@@ -913,7 +913,7 @@ namespace TE1700ModbusClient.ViewModels
         {
             // The upper byte of SYS_ERROR_STATUS holds motor error bits, e.g. 0x0203 gives 0x02,
             // which is Stall.
-            byte? error = (byte?)((MbRegVals[(int)RegAddr.SYS_ERROR_STATUS] >> 8) & 0b11111111);
+            byte error = (byte)((MbRegVals[(int)RegAddr.SYS_ERROR_STATUS] >> 8) & 0b11111111);
             List<string> result = new();
 
             if((error & (int)MotorErrorMask.INIT_ERROR) != 0) result.Add("Init");
@@ -932,7 +932,7 @@ namespace TE1700ModbusClient.ViewModels
         {
             // The lower byte of SYS_ERROR_STATUS holds thermal error bits, e.g. 0x0203 gives 0x03,
             // which is SENF,DRVF.
-            byte? error = (byte?)(MbRegVals[(int)RegAddr.SYS_ERROR_STATUS] & 0b11111111);
+            byte error = (byte)(MbRegVals[(int)RegAddr.SYS_ERROR_STATUS] & 0b11111111);
             List<string> result = new();
 
             if ((error & (int)ThermalErrorMask.SENSOR_FAULT) != 0) result.Add("SENF");
@@ -959,9 +959,9 @@ namespace TE1700ModbusClient.ViewModels
             // A major of 0 or 255 is treated as unread or blank.
             if ((int)RegAddr.FW_VER_MAJOR > this.NumRegs - 1) return "Unknown";
 
-            string major = MbRegVals[(int)RegAddr.FW_VER_MAJOR].ToString() ?? "";
-            string minor = MbRegVals[(int)RegAddr.FW_VER_MINOR].ToString() ?? "";
-            string patch = MbRegVals[(int)RegAddr.FW_VER_PATCH].ToString() ?? "";
+            string major = MbRegVals[(int)RegAddr.FW_VER_MAJOR].ToString();
+            string minor = MbRegVals[(int)RegAddr.FW_VER_MINOR].ToString();
+            string patch = MbRegVals[(int)RegAddr.FW_VER_PATCH].ToString();
             if (string.IsNullOrEmpty(major) || string.IsNullOrEmpty(minor) || string.IsNullOrEmpty(patch)) return "Unknown";
             if (major == "0" || major == "255") return "Unknown";
 
