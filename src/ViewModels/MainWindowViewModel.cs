@@ -274,8 +274,8 @@ namespace TE1700ModbusClient.ViewModels
             {
                 // The last character of the hardware string marks an LED unit. A null string or the
                 // "Unknown" string falls back to 'R' or 'n', so neither counts as LED.
-                var _hwVerSuffix = MbData?.HwVersion?[^1] ?? 'R';
-                return _hwVerSuffix == 'L';
+                var hwVerSuffix = MbData?.HwVersion?[^1] ?? 'R';
+                return hwVerSuffix == 'L';
             }
         }
 
@@ -745,13 +745,13 @@ namespace TE1700ModbusClient.ViewModels
             if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
 
             var prefix = MbRegVals[(int)RegAddr.EEPROM_MCU_PINOUT];
-            var mot_drv = (MbRegVals[(int)RegAddr.EEPROM_MOTOR_TYPE] == 0) ? "4" : "7";
-            var mot_dir = (MbRegVals[(int)RegAddr.EEPROM_THERM_DEV] == 0) ? "R" : "L";
-            var hw_suffix = (MbRegVals[(int)RegAddr.EEPROM_MOT_DRV] == 0) ? "A" : "-";
+            var mot_type = (MbRegVals[(int)RegAddr.EEPROM_MOTOR_TYPE] == 0) ? "4" : "7";
+            var therm_dev = (MbRegVals[(int)RegAddr.EEPROM_THERM_DEV] == 0) ? "R" : "L";
+            var mot_drv = (MbRegVals[(int)RegAddr.EEPROM_MOT_DRV] == 0) ? "A" : "-";
 
-            // Produces the pinout number followed by suffix, motor digit and direction letter,
-            // e.g. pinout 12 with all three registers zero gives "12A4R".
-            return prefix + hw_suffix + mot_drv + mot_dir;
+            // Produces the pinout number followed by the motor driver, motor type and thermal device
+            // marks, e.g. pinout 12 with all three registers zero gives "12A4R".
+            return prefix + mot_drv + mot_type + therm_dev;
         }
 
         private int GetLastCycleTime()

@@ -72,7 +72,7 @@ namespace TE1700ModbusClient.Views
 
             var tcs = new TaskCompletionSource<MessageBoxResult>();
             // TrySetResult keeps a second Closed raise from throwing on an already completed task.
-            msgbox.Closed += (e, r) => tcs.TrySetResult(res);
+            msgbox.Closed += (_, __) => tcs.TrySetResult(res);
             // Without a parent the window is shown modeless, so the task still completes only on
             // close.
             if (parent != null) msgbox.ShowDialog(parent);
