@@ -729,12 +729,20 @@ namespace TE1700ModbusClient.ViewModels
             }
         }
 
+        /// <summary>
+        /// True from firmware 3.3 on, including any newer major such as 4.0.
+        /// </summary>
+        private bool IsFwAtLeast3_3()
+        {
+            return MbRegVals[(int)RegAddr.FW_VER_MAJOR] > 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] >= 3;
+        }
+
         private string GetModelVersion()
         {
             if ((int)RegAddr.FW_VER_MAJOR > this.NumRegs - 1) return "Unknown";
             // The EEPROM-derived fields are decoded only from firmware 3.3 on, the same rule
             // GetFwVersion uses to expand the read counts.
-            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
+            if (!IsFwAtLeast3_3()) return "Unknown";
 
             return (MbRegVals[(int)RegAddr.EEPROM_THERM_DEV] == 0) ? "Standard" : "Visible-Light";
         }
@@ -742,7 +750,7 @@ namespace TE1700ModbusClient.ViewModels
         private string GetHwVersion()
         {
             if ((int)RegAddr.FW_VER_MAJOR > this.NumRegs - 1) return "Unknown";
-            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] < 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] < 3) return "Unknown";
+            if (!IsFwAtLeast3_3()) return "Unknown";
 
             var prefix = MbRegVals[(int)RegAddr.EEPROM_MCU_PINOUT];
             var mot_type = (MbRegVals[(int)RegAddr.EEPROM_MOTOR_TYPE] == 0) ? "4" : "7";
@@ -966,7 +974,7 @@ namespace TE1700ModbusClient.ViewModels
             if (major == "0" || major == "255") return "Unknown";
 
             // These are relatively new, and older firmware versions will not have these first registers set properly
-            if (MbRegVals[(int)RegAddr.FW_VER_MAJOR] > 3 || MbRegVals[(int)RegAddr.FW_VER_MAJOR] == 3 && MbRegVals[(int)RegAddr.FW_VER_MINOR] >= 3)
+            if (IsFwAtLeast3_3())
             {
                 NumCoils = (int)CoilAddr.NUM_COIL;
                 NumRegs = (int)RegAddr.NUM_REG;
